@@ -113,7 +113,7 @@ namespace TelneVia
             Flash existing;
             if (Flashes.TryGetValue(target, out existing))
             {
-                existing.Age = 0f; existing.Time = Mathf.Max(time, existing.Time - existing.Age);
+                existing.Time = Mathf.Max(time, existing.Time - existing.Age); existing.Age = 0f;
                 existing.Color = color;
                 // The renderer list, overlay and style chosen at the first hit are kept.
                 existing.Strength = Mathf.Max(strength, existing.Strength * 0.5f);

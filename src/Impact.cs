@@ -210,7 +210,7 @@ namespace TelneVia
             float power = comboHit ? _hitPower : 0.5f;
             bool crit = comboHit && _hitCrit;
             // With power 0.5 and no crit this is 1.0. A full-power crit gives 1.5 * 1.25 = 1.875.
-            float strength = (0.75f + 0.5f * power) * (crit ? Secondary : 1f);
+            float strength = (0.5f + power) * (crit ? Secondary : 1f);
             bool big = comboHit && (power >= HeavyPower || crit || secondary);
 
             float punch = Plugin.MeleePunch.Value * strength * (big ? 1.4f : 1f);

@@ -135,8 +135,8 @@ namespace TelneVia
             item.Seed = Random.Range(0.0f, 100.0f);
             item.Placed = false;
             item.PushY = 0.0f;
-            // Only Normal, non-kill numbers are watched for a kill in Place.
-            item.KillChecked = spec.Role != NumberRole.Normal || spec.Kill;
+            // Only Damage, non-kill numbers are watched for a kill in Place.
+            item.KillChecked = spec.Role != NumberRole.Damage || spec.Kill;
             item.Slot = 0;
 
             if (spec.Target != null)

@@ -72,7 +72,7 @@ namespace TelneVia
             Plugin.PatchMethod(harmony, typeof(DamageText), "AddInworldText", typeof(Numbers), nameof(BeforeText), null, 800);
             // The other add-on is patched only when it is loaded. Any failure only logs a warning
             // and leaves its numbers showing.
-            if (!Chainloader.PluginInfos.ContainsKey("SampleAuthor.HPBarheim")) return;
+            if (!Chainloader.PluginInfos.ContainsKey(Plugin.BarheimGuid)) return;
             try
             {
                 var type = AccessTools.TypeByName("HPBarheim.Hud.DamageNumberManager");
@@ -158,8 +158,8 @@ namespace TelneVia
                 }
                 Group.Clear();
                 Group.Add(i);
-                // With Total, each call is drawn alone and nothing is merged.
-                if (parts != ElementParts.Total)
+                // With Separate, each call is drawn alone and nothing is merged.
+                if (parts != ElementParts.Separate)
                 {
                     for (int j = i + 1; j < count; j++)
                     {
@@ -516,7 +516,7 @@ namespace TelneVia
             // Midpoints round up: 2.5 becomes 3.
             var n2 = (long)Math.Round(value, MidpointRounding.AwayFromZero);
             var integer = n2.ToString(CultureInfo.InvariantCulture);
-            if (sep == Thousands.Off || integer.Length <= 3) return integer;
+            if (sep == Thousands.None || integer.Length <= 3) return integer;
             var comma = sep switch { Thousands.Dot => '.', Thousands.Comma => ',', _ => ' ' };
             var groups = new StringBuilder(integer.Length + integer.Length / 3);
             for (int i = 0; i < integer.Length; i++)

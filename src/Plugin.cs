@@ -248,7 +248,7 @@ namespace TelneVia
             // raise the dirty marks.
             Config.SettingChanged += OnSettingChanged;
 
-            // The plugin Guid doubles as the Harmony id, and UnpatchSelf relies on it. All four
+            // The plugin Guid doubles as the Harmony id, and UnpatchAll(Guid) relies on it. All four
             // patch sets share this instance, so OnDestroy removes them together.
             _harmony = new Harmony(Guid);
             CameraFeel.Apply(_harmony);
@@ -296,7 +296,7 @@ namespace TelneVia
             {
                 // Only patches made under this plugin's Guid are removed. Other mods' patches on
                 // the same methods stay.
-                _harmony.UnpatchSelf();
+                _harmony.UnpatchAll(Guid);
             }
         }
 
