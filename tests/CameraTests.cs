@@ -35,7 +35,7 @@ namespace TelneVia.Tests
         }
 
         [Fact]
-        public void HitStrengthGrowsWithPowerAndCrit()
+        public void ShakeGrowsWithWeaponPowerAndCritAndArrowsShakeLightly()
         {
             using var host = new Host();
             Character troll = World.Spawn("Troll", 800f, new Vector3(0f, 0f, 4f));
@@ -48,6 +48,20 @@ namespace TelneVia.Tests
             backstab.m_backstabBonus = 3f;
             host.Melee(troll, backstab);
             Assert.Equal(0.38f * 0.6f * 1.875f, Trauma, 4);
+            Host.Play(1f);
+
+            Character other = World.Spawn("Troll", 800f, new Vector3(1f, 0f, 4f));
+            host.Player.m_rightItem = new ItemDrop.ItemData();
+            host.Player.m_rightItem.m_shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
+            host.Melee(other, host.Hit(other, 128f));
+            Assert.Equal(0.5f * 0.6f, Trauma, 4);
+            Host.Play(1f);
+
+            HitData arrow = host.Hit(other, 128f);
+            arrow.m_ranged = true;
+            other.Damage(arrow);
+            Assert.Equal(0.16f * 0.5f * 0.9f, Trauma, 4);
+            Assert.True(host.Player.GetComponent<CharacterAnimEvent>().m_pauseTimer <= 0f);
         }
 
         [Fact]
