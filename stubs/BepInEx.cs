@@ -350,11 +350,7 @@ namespace BepInEx.Configuration
     {
         internal static string Write(object value, Type type)
         {
-            if (value is Color c)
-            {
-                Color32 c32 = c;
-                return c32.r.ToString("X2") + c32.g.ToString("X2") + c32.b.ToString("X2") + c32.a.ToString("X2");
-            }
+            if (value is Color c) return ColorUtility.ToHtmlStringRGB(c) + ((Color32)c).a.ToString("X2");
             if (value is bool b) return b ? "true" : "false";
             return Convert.ToString(value, CultureInfo.InvariantCulture);
         }

@@ -197,6 +197,7 @@ namespace UnityEngine
     public static class Engine
     {
         private static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
+        private static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
 
         internal static void Added(MonoBehaviour behaviour)
         {
@@ -225,15 +226,22 @@ namespace UnityEngine
 
         private static void Send(MonoBehaviour behaviour, string message)
         {
-            for (Type type = behaviour.GetType(); type != typeof(MonoBehaviour); type = type.BaseType)
+            MethodInfo method = Message(behaviour.GetType(), message);
+            if (method == null) return;
+            try { method.Invoke(behaviour, null); }
+            catch (TargetInvocationException e) { Console.WriteLine("[Engine] " + message + " of " + method.DeclaringType.Name + " threw: " + e.InnerException); }
+        }
+
+        /// <summary>The most derived declaration of a message, looked up once per type.</summary>
+        private static MethodInfo Message(Type behaviourType, string message)
+        {
+            if (s_messages.TryGetValue((behaviourType, message), out MethodInfo found)) return found;
+            for (Type type = behaviourType; found == null && type != typeof(MonoBehaviour); type = type.BaseType)
             {
-                MethodInfo method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public |
+                found = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public |
                     BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (method == null) continue;
-                try { method.Invoke(behaviour, null); }
-                catch (TargetInvocationException e) { Console.WriteLine("[Engine] " + message + " of " + type.Name + " threw: " + e.InnerException); }
-                return;
             }
+            return s_messages[(behaviourType, message)] = found;
         }
     }
 

@@ -14,8 +14,13 @@ namespace TelneVia.Tests
     {
         private static readonly List<bool> Busy = new List<bool>();
 
-        private static void WatchFont() =>
-            Busy.Add((bool)Host.Private(AccessTools.TypeByName("PathOfDranezaFixes.UiFonts"), "_busy"));
+        private static bool FixesBusy => (bool)Host.Private(typeof(PathOfDranezaFixes.UiFonts), "_busy");
+
+        private static void WatchFont() => Busy.Add(FixesBusy);
+
+        /// <summary>FontGuard looks the fixes mod up once a session; this makes its next use look again.</summary>
+        private static void ForgetFixesLookup() =>
+            typeof(FontGuard).GetField("_looked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
 
         private static string WithCaudex()
         {
@@ -31,7 +36,7 @@ namespace TelneVia.Tests
         {
             var harmony = new Harmony("telnevia.tests.fonts");
             harmony.Patch(AccessTools.PropertySetter(typeof(TMP_Text), "font"), prefix: new HarmonyMethod(typeof(FontsAndShutdownTests), nameof(WatchFont)));
-            typeof(FontGuard).GetField("_looked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+            ForgetFixesLookup();
             try
             {
                 using var host = new Host(WithCaudex(), Plugin.DranezaFixesGuid);
@@ -53,12 +58,12 @@ namespace TelneVia.Tests
                 Assert.Equal(0.35f, material.GetFloat(ShaderUtilities.ID_UnderlaySoftness), 4);
                 Assert.NotEmpty(Busy);
                 Assert.All(Busy, Assert.True);
-                Assert.False((bool)Host.Private(AccessTools.TypeByName("PathOfDranezaFixes.UiFonts"), "_busy"));
+                Assert.False(FixesBusy);
             }
             finally
             {
                 harmony.UnpatchAll("telnevia.tests.fonts");
-                typeof(FontGuard).GetField("_looked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+                ForgetFixesLookup();
             }
         }
 
