@@ -118,7 +118,7 @@ namespace TelneVia
                 // Compared by rounded value but formatted from the unrounded total.
                 _totalText.text = Numbers.Format(_damage);
             }
-            else if (!showTotal && _shownDamage != -1)
+            else if (!showTotal && _totalText.text.Length > 0)
             {
                 _shownDamage = -1;
                 _totalText.text = string.Empty;

@@ -129,7 +129,7 @@ namespace TelneVia
                 Brighten = kind != FlashStyle.Overlay
             };
 
-            // Auto and Brighten brighten the model too, under the overlay when one is available.
+            // Both and Brighten brighten the model too, under the overlay when one is available.
             bool overlayWanted = kind != FlashStyle.Brighten && OverlayShader() != null;
 
             Found.Clear();

@@ -313,7 +313,7 @@ namespace TelneVia
                     if (!w.Staggered && target.IsStaggering())
                     {
                         w.Staggered = true;
-                        OnStagger(target);
+                        OnStagger(target, w.Flash);
                     }
 
                     // Stagger is checked before expiry, so a stagger in the last frame of the
@@ -398,15 +398,15 @@ namespace TelneVia
             }
         }
 
-        // A watched target started staggering: shake, flash and a short freeze.
-        private static void OnStagger(Character target)
+        // A watched target started staggering: shake, flash in the last hit's colour and a short freeze.
+        private static void OnStagger(Character target, Color flash)
         {
             if (!Plugin.Enabled.Value || !Plugin.KillStagger.Value) return;
             float s = Plugin.StaggerStrength.Value;
             if (s <= 0f) return;
 
             CameraFeel.AddImpact(0.25f * s, Plugin.MeleePunch.Value * 0.6f * s);
-            HitFlash.Trigger(target, Plugin.FlashColor.Value, 1.2f * s);
+            HitFlash.Trigger(target, flash, 1.2f * s);
             if (Plugin.HitStop.Value) FreezeCharacter(target, 0.08f * s);
             if (Plugin.ScreenPulse.Value) ScreenPulse.Add(0.5f * s);
         }

@@ -137,6 +137,13 @@ namespace TelneVia
             text.m_maxTextDistance = Active ? Plugin.MaxDistance.Value : _gameMaxDistance;
         }
 
+        // Leaving: the game's own text distance goes back.
+        internal static void Stop()
+        {
+            var text = DamageText.instance;
+            if (text != null && _gameMaxDistance >= 0f) text.m_maxTextDistance = _gameMaxDistance;
+        }
+
         private static void Process()
         {
             var count = Queue.Count;

@@ -290,6 +290,7 @@ namespace TelneVia
             TelneVia.ScreenPulse.Stop();
 
             NumberView.Shutdown();
+            Numbers.Stop();
 
             // _harmony is still null if Awake stopped before the Harmony instance was made.
             if (_harmony != null)

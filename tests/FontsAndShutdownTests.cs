@@ -123,6 +123,7 @@ namespace TelneVia.Tests
             Assert.Single(renderer.sharedMaterials);
             Assert.Equal(vignette, profile.vignette.settings);
             Assert.False(profile.chromaticAberration.enabled);
+            Assert.Equal(30f, DamageText.instance.m_maxTextDistance);
             Assert.DoesNotContain(Resources.FindObjectsOfTypeAll<Canvas>(), c => c.name == "TelneVia Numbers");
             Assert.Null(Harmony.GetPatchInfo(AccessTools.Method(typeof(Character), "Damage"))?.Owners.FirstOrDefault());
             host.Melee(troll, host.Hit(troll, 100f));

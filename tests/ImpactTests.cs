@@ -132,15 +132,21 @@ namespace TelneVia.Tests
         {
             using var host = new Host();
             Character troll = World.Spawn("Troll", 800f, new Vector3(0f, 0f, 4f));
-            host.Melee(troll, host.Hit(troll, 50f));
+            Renderer renderer = troll.GetComponentInChildren<SkinnedMeshRenderer>();
+            HitData hit = host.Hit(troll, 10f);
+            hit.m_damage.m_fire = 40f;
+            host.Melee(troll, hit);
             Host.Play(0.3f);
-            Assert.False(troll.GetComponentInChildren<SkinnedMeshRenderer>().HasPropertyBlock());
+            Assert.False(renderer.HasPropertyBlock());
             Assert.Equal(0.3f, Profile.vignette.settings.intensity);
 
             troll.Stagger();
             Host.Frame();
 
-            Assert.True(troll.GetComponentInChildren<SkinnedMeshRenderer>().HasPropertyBlock());
+            var block = new MaterialPropertyBlock();
+            renderer.GetPropertyBlock(block);
+            Color glow = block.GetColor(Emission);
+            Assert.Equal(0.54f, glow.g / glow.r, 3);   // in the hit's own fire colour
             Assert.Equal(0.05f, troll.GetComponentInChildren<Animator>().speed);
             Assert.True(Profile.vignette.settings.intensity > 0.3f);
         }

@@ -52,10 +52,12 @@ namespace TelneVia.Tests
 
             Plugin.Size.Value = 45f;
             Plugin.ComboLabel.Value = "VURUŞ";
+            Plugin.ComboTotal.Value = false;
             Host.Frame();
 
             Assert.Equal(size * 1.5f, number.fontSize, 3);
             Assert.Equal("3<size=55%> VURUŞ</size>", combo.text);
+            Assert.Equal("", Resources.FindObjectsOfTypeAll<TextMeshProUGUI>().Single(t => t.name == "Total").text);
         }
 
         [Fact]
