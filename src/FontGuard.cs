@@ -20,7 +20,7 @@ namespace TelneVia
             if (!_looked)
             {
                 _looked = true;
-                if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("pathofbumin.fixes"))
+                if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(Plugin.DranezaFixesGuid))
                 {
                     Type fonts = AccessTools.TypeByName("PathOfDranezaFixes.UiFonts");
                     FieldInfo field = fonts != null ? AccessTools.Field(fonts, "_busy") : null;

@@ -38,7 +38,7 @@ namespace TelneVia
         private const float Secondary = 1.25f;      // area + knockback + more stamina
         private const float Block = 0.35f;          // blocking a monster's attack
         private const float Parry = 0.55f;          // the perfect block: the satisfying one
-        private const float GuardBroken = 0.6f;     // monster at 0 posture: you own the beat
+        private const float GuardBroken = 0.6f;     // your own guard broken by a block
         private const float PerfectBlockWindow = 0.25f; // vanilla's PerfectBlock = m_perfectBlockTime
         private const float VanillaFreeze = 0.15f;
         private const float HeavyPower = 0.65f;
@@ -266,7 +266,7 @@ namespace TelneVia
             if (__instance.IsStaggering())
             {
                 // Own guard broken by the block.
-                CameraFeel.AddImpact(0.6f * Plugin.BlockShake.Value, 0f);
+                CameraFeel.AddImpact(GuardBroken * Plugin.BlockShake.Value, 0f);
                 falloff = 1.4f;
             }
             else if (__state >= 0f && __state < PerfectBlockWindow)

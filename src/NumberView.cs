@@ -182,8 +182,8 @@ namespace TelneVia
         {
             NumberSpec spec = item.Spec;
             string fontName = Plugin.Font.Value;
-            if (spec.Crit && Plugin.CritFont.Value != "Same") fontName = Plugin.CritFont.Value;
-            else if (Wordy(spec.Role) && Plugin.WordFont.Value != "Same") fontName = Plugin.WordFont.Value;
+            if (spec.Crit && Plugin.CritFont.Value != NumberFonts.Same) fontName = Plugin.CritFont.Value;
+            else if (Wordy(spec.Role) && Plugin.WordFont.Value != NumberFonts.Same) fontName = Plugin.WordFont.Value;
 
             TMP_FontAsset font = NumberFonts.Get(fontName);
             bool crit = spec.Crit;

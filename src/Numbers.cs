@@ -320,8 +320,8 @@ namespace TelneVia
             var color = GradeColor(kind, grade);
             spec.Top = color;
             spec.Bottom = Plugin.Gradient.Value ? Darker(color) : color;
-            // 5 is GradeWeak. Weak elemental hits are drawn 12% larger.
-            spec.SizeShare = grade == 5 && kind != 0 ? 1.12f : 1f;
+            // Weak elemental hits are drawn 12% larger.
+            spec.SizeShare = grade == GradeWeak && kind != 0 ? 1.12f : 1f;
             var maxHealth = target != null ? target.GetMaxHealth() : 0f;
             // Example: threshold 0.25 and max health 400 make a hit of 100 heavy. A threshold of 0
             // turns this off, and criticals are never also heavy.
@@ -332,7 +332,7 @@ namespace TelneVia
             {
                 // Only physical, non-weak heavy hits take the heavy colour; elemental ones keep
                 // theirs.
-                if (kind == 0 && grade != 5) { spec.Top = Plugin.ColorHeavy.Value; spec.Bottom = Darker(spec.Top); }
+                if (kind == 0 && grade != GradeWeak) { spec.Top = Plugin.ColorHeavy.Value; spec.Bottom = Darker(spec.Top); }
                 spec.SizeShare *= Plugin.HeavySize.Value;
             }
             // A size below 1 is raised to 1 before the critical scale applies.
@@ -448,7 +448,7 @@ namespace TelneVia
         {
             var color = Plugin.ElementColors.Value ? ElementColor(kind) : Plugin.ColorPhysical.Value;
             // Physical weak hits use the weak colour even with element colours off.
-            if (kind == 0 && grade == 5) color = Plugin.ColorWeak.Value;
+            if (kind == 0 && grade == GradeWeak) color = Plugin.ColorWeak.Value;
             // Fading toward the resisted colour by the grade of resistance.
             float fade = Mathf.Clamp01(GradeFade[Mathf.Clamp(grade, 0, GradeFade.Length - 1)] * Plugin.ResistFade.Value / 0.6f);
             // At full fade, alpha drops to 75% of its value.

@@ -25,7 +25,7 @@ namespace TelneVia
     // Works next to HP Barheim: when its damage numbers are on, they are
     // hidden, so no number shows twice; its bars stay.
     [BepInDependency(BarheimGuid, BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("pathofbumin.fixes", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(DranezaFixesGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         /// <summary>
@@ -36,9 +36,6 @@ namespace TelneVia
 
         internal const string ValheimanGuid = "treextr.pathofvalheiman";
         internal const string BarheimGuid = "DarthVladi.HPBarheim";
-        /// <summary>
-        /// Same id as the text in the third soft dependency above. Keep the two in step.
-        /// </summary>
         internal const string DranezaFixesGuid = "pathofbumin.fixes";
         /// <summary>
         /// Only its config file name is used, by CopyCameraSettings. There is no dependency on this
@@ -338,7 +335,7 @@ namespace TelneVia
         {
             // The old add-on's config is looked for only under this fixed file name in BepInEx's
             // config folder.
-            string oldPath = Path.Combine(Paths.ConfigPath, "draneza.camera.cfg");
+            string oldPath = Path.Combine(Paths.ConfigPath, CameraGuid + ".cfg");
             var old = new Dictionary<string, string>();
             try
             {
@@ -620,7 +617,7 @@ namespace TelneVia
             // --- 07 Number style ---
             string[] fonts = NumberFonts.Choices();
             var fontList = new AcceptableValueList<string>(fonts);
-            var fontListWithSame = new List<string> { "Same" };
+            var fontListWithSame = new List<string> { NumberFonts.Same };
             fontListWithSame.AddRange(fonts);
             // Critical hit and word fonts accept "Same" as an extra first choice, meaning the main
             // font.
@@ -631,9 +628,9 @@ namespace TelneVia
                 "Font of the numbers. Valheim fonts come from the game; the others are " +
                 "fonts on this computer or .ttf/.otf files in this mod's fonts folder. " +
                 "Letters a font lacks come from the game's font.", fontList);
-            CritFont = Bind("07 - Number Style", "Critical hit font", "Same",
+            CritFont = Bind("07 - Number Style", "Critical hit font", NumberFonts.Same,
                 "Font of critical hit numbers. Same: the font above.", fontListSame);
-            WordFont = Bind("07 - Number Style", "Word font", "Same",
+            WordFont = Bind("07 - Number Style", "Word font", NumberFonts.Same,
                 "Font of combat words, too hard and blocked. Same: the font above.", fontListSame);
             Size = Bind("07 - Number Style", "Size", 30f,
                 "Size of a normal number in pixels at 1080p, close to the camera.",

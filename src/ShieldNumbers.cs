@@ -16,7 +16,7 @@ namespace TelneVia
 
         internal static void Apply(Harmony harmony)
         {
-            if (!Chainloader.PluginInfos.ContainsKey("treextr.pathofvalheiman")) return;
+            if (!Chainloader.PluginInfos.ContainsKey(Plugin.ValheimanGuid)) return;
 
             try
             {
