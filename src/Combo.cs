@@ -73,7 +73,7 @@ namespace TelneVia
             if (!Ensure()) return;
 
             // 1 at 1080 pixels high and 2 at 2160, never below 0.3.
-            float suffix = Mathf.Max(0.3f, Screen.height / 1080f);
+            float scale = Mathf.Max(0.3f, Screen.height / 1080f);
             TMP_FontAsset requested = NumberFonts.Get(Plugin.Font.Value);
             bool fontChanged = requested != _font;
             if (fontChanged)
@@ -124,18 +124,18 @@ namespace TelneVia
                 _totalText.text = string.Empty;
             }
 
-            float size = Plugin.ComboSize.Value * suffix;
+            float size = Plugin.ComboSize.Value * scale;
             _countText.fontSize = size;
             _totalText.fontSize = size * 0.55f;
             // The total sits below the count, offset by 0.85 of the count size.
             _totalRect.anchoredPosition = new Vector2(0f, -size * 0.85f);
 
-            Color count = Plugin.ComboColor.Value;
-            count.a *= fade;
-            _countText.color = count;
-            Color total2 = Plugin.ComboTotalColor.Value;
-            total2.a *= fade;
-            _totalText.color = total2;
+            Color countColor = Plugin.ComboColor.Value;
+            countColor.a *= fade;
+            _countText.color = countColor;
+            Color totalColor = Plugin.ComboTotalColor.Value;
+            totalColor.a *= fade;
+            _totalText.color = totalColor;
 
             // ComboX and ComboY are fractions of the screen width and height.
             _rect.position = new Vector3(Plugin.ComboX.Value * Screen.width,

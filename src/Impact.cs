@@ -110,7 +110,7 @@ namespace TelneVia
             // as full power, then boosted by 1.25 and clamped to 0..1. For example, 60 damage on
             // 200 health gives sqrt(0.3) * 1.25 ≈ 0.68, which is a heavy hit (at least
             // HeavyPower).
-            float power = Mathf.Clamp01(Mathf.Sqrt(hit.GetTotalDamage() / Mathf.Max(__instance.GetMaxHealth(), 40f)) * Secondary);
+            float power = Mathf.Clamp01(Mathf.Sqrt(hit.GetTotalDamage() / Mathf.Max(__instance.GetMaxHealth(), 40f)) * 1.25f);
 
             BaseAI ai = __instance.GetBaseAI();
             bool backstab = hit.m_backstabBonus > 1f && ai != null && !ai.IsAlerted();
@@ -206,17 +206,17 @@ namespace TelneVia
 
             // This relies on BeforeDamage having run in this same frame. Without it the power
             // falls back to 0.5, with no crit, no directional kick and never a big hit.
-            bool comboHit = _hitFrame == Time.frameCount;
-            float power = comboHit ? _hitPower : 0.5f;
-            bool crit = comboHit && _hitCrit;
+            bool sameFrame = _hitFrame == Time.frameCount;
+            float power = sameFrame ? _hitPower : 0.5f;
+            bool crit = sameFrame && _hitCrit;
             // With power 0.5 and no crit this is 1.0. A full-power crit gives 1.5 * 1.25 = 1.875.
-            float strength = (0.5f + power) * (crit ? Secondary : 1f);
-            bool big = comboHit && (power >= HeavyPower || crit || secondary);
+            float strength = (0.5f + power) * (crit ? 1.25f : 1f);
+            bool big = sameFrame && (power >= HeavyPower || crit || secondary);
 
             float punch = Plugin.MeleePunch.Value * strength * (big ? 1.4f : 1f);
             CameraFeel.AddImpact(f * Plugin.MeleeShake.Value * strength, punch);
 
-            if (comboHit && Plugin.DirectionalKick.Value && GameCamera.instance != null)
+            if (sameFrame && Plugin.DirectionalKick.Value && GameCamera.instance != null)
             {
                 float kick = Plugin.DirectionalKickStrength.Value * (0.6f + 0.6f * power) * (big ? 1.3f : 1f);
                 // Toward the strongest hit's point.
@@ -385,7 +385,7 @@ namespace TelneVia
             float s = Plugin.KillStrength.Value;
             if (s <= 0f) return;
 
-            CameraFeel.AddImpact(Block * s, Plugin.MeleePunch.Value * 0.8f * s);
+            CameraFeel.AddImpact(0.35f * s, Plugin.MeleePunch.Value * 0.8f * s);
             if (Plugin.ScreenPulse.Value) ScreenPulse.Add(0.8f * s);
             ScreenPulse.AddBlur(0.8f * s);
             ScreenPulse.AddFade(s);

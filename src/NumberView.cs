@@ -347,8 +347,8 @@ namespace TelneVia
             Camera camera = Utils.GetMainCamera();
             // The whole canvas is hidden when there is no camera, the HUD is hidden, or a menu is
             // open with HideInMenus on. The comparison avoids setting enabled every frame.
-            bool afloat = camera == null || Hud.IsUserHidden() || (Plugin.HideInMenus.Value && Plugin.InMenu());
-            if (_canvas.enabled == afloat) _canvas.enabled = !afloat;
+            bool hidden = camera == null || Hud.IsUserHidden() || (Plugin.HideInMenus.Value && Plugin.InMenu());
+            if (_canvas.enabled == hidden) _canvas.enabled = !hidden;
 
             if (_dirty)
             {
@@ -369,7 +369,7 @@ namespace TelneVia
                 }
             }
 
-            if (afloat || Live.Count == 0) return;
+            if (hidden || Live.Count == 0) return;
 
             float scale = ScreenScale();
             float maxDistance = Plugin.MaxDistance.Value;
@@ -473,7 +473,7 @@ namespace TelneVia
                         : Mathf.Lerp(peak, 1.0f, Smooth((t0 - 0.07f) / 0.15f));
                 }
 
-                if (critMove == CritMotion.Pop) tilt = Plugin.CritTilt.Value * 0.5f * item.Dir * (1.0f - Smooth(t0 / KillWindow));
+                if (critMove == CritMotion.Pop) tilt = Plugin.CritTilt.Value * 0.5f * item.Dir * (1.0f - Smooth(t0 / 0.25f));
                 // Fades in over 0.03 s.
                 punch = Mathf.Clamp01(t0 / 0.03f);
             }
@@ -533,7 +533,7 @@ namespace TelneVia
 
                 case NumberMotion.Pop:
                     // Rises to a quarter of Rise.
-                    return new Vector2(0.0f, rise * KillWindow * EaseOut(t));
+                    return new Vector2(0.0f, rise * 0.25f * EaseOut(t));
 
                 case NumberMotion.Stack:
                     // Each slot sits 1.05 text heights above the previous one.

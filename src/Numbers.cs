@@ -521,15 +521,15 @@ namespace TelneVia
                     return tenth.ToString("0.0", CultureInfo.InvariantCulture).Replace(".", point);
             }
             // Midpoints round up: 2.5 becomes 3.
-            var n2 = (long)Math.Round(value, MidpointRounding.AwayFromZero);
-            var integer = n2.ToString(CultureInfo.InvariantCulture);
+            var rounded = (long)Math.Round(value, MidpointRounding.AwayFromZero);
+            var integer = rounded.ToString(CultureInfo.InvariantCulture);
             if (sep == Thousands.None || integer.Length <= 3) return integer;
-            var comma = sep switch { Thousands.Dot => '.', Thousands.Comma => ',', _ => ' ' };
+            var mark = sep switch { Thousands.Dot => '.', Thousands.Comma => ',', _ => ' ' };
             var groups = new StringBuilder(integer.Length + integer.Length / 3);
             for (int i = 0; i < integer.Length; i++)
             {
                 // Example: 1234567 with Comma becomes "1,234,567".
-                if (i > 0 && (integer.Length - i) % 3 == 0) groups.Append(comma);
+                if (i > 0 && (integer.Length - i) % 3 == 0) groups.Append(mark);
                 groups.Append(integer[i]);
             }
             return groups.ToString();
