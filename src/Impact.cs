@@ -289,7 +289,7 @@ namespace TelneVia
             if (_secondary == null || character == null) return false;
             object v = _secondary.GetValue(character);
             // A null or non-bool value reads as not secondary.
-            return v is bool && (bool)v;
+            return v is bool b && b;
         }
 
         // ---- kills & staggers of watched targets, and the running freezes. Called every frame.

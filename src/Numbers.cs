@@ -62,7 +62,7 @@ namespace TelneVia
         // The game's own text distance: read once, replaced while on, restored once we are done.
         private static float _gameMaxDistance = -1f;
 
-        // Failed once, off for the rest of the work: a failure here must never take the game's numbers
+        // Failed once, off for the rest of the session: a failure here must never take the game's numbers
         // with it.
         private static bool _failed;
 
@@ -251,9 +251,8 @@ namespace TelneVia
         {
             value = 0f;
             if (string.IsNullOrEmpty(text)) return false;
-            var t = text.Trim();
             // The invariant culture makes "1.5" read the same on locales that use a decimal comma.
-            return float.TryParse(t.TrimStart('+'), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+            return float.TryParse(text.Trim().TrimStart('+'), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
         }
 
         private static void Damage(ElementParts parts)

@@ -259,7 +259,7 @@ namespace TelneVia
             Canvas.willRenderCanvases += OnWillRenderCanvases;
 
             // Ready only turns true once binding, the copy and all patches are done. It is never
-            // set back to false in the shown code.
+            // set back to false.
             Ready = true;
             Log.LogInfo("TelneVia " + Version + " is ready. Damage numbers " +
                 (NumbersOn.Value ? "on" : "off") + ", hit flash " +

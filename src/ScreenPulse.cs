@@ -1,5 +1,3 @@
-using BepInEx.Bootstrap;
-using HarmonyLib;
 using System;
 using UnityEngine;
 using UnityEngine.PostProcessing;
