@@ -418,16 +418,16 @@ namespace TelneVia
                 return;
             }
 
-            float close = Mathf.Max(5.0f, maxDistance);
+            float farthest = Mathf.Max(5.0f, maxDistance);
             // Scale is 1 at depth 4 and FarSize at max(5, MaxDistance). For example, MaxDistance
             // 40, FarSize 0.6 and depth 22 give 0.8.
-            float farScale = Mathf.Lerp(1.0f, Plugin.FarSize.Value, Mathf.InverseLerp(4.0f, close, screen.z));
+            float farScale = Mathf.Lerp(1.0f, Plugin.FarSize.Value, Mathf.InverseLerp(4.0f, farthest, screen.z));
 
             Vector2 offset = Motion(item, spec, age, t);
             float t0 = age - item.PopStart;
             float stretch = 1.0f;
             float tilt = 0.0f;
-            float punch = 1.0f;
+            float fadeIn = 1.0f;
             CritMotion critMove = spec.Crit ? Plugin.CritMove.Value : CritMotion.SameAsNumbers;
 
             if (critMove == CritMotion.Slam)
@@ -438,7 +438,7 @@ namespace TelneVia
                 {
                     float e = t0 / CritSlamTime;
                     stretch = Mathf.Lerp(2.8f, 0.9f, e * e);
-                    punch = Mathf.Clamp01(t0 / 0.05f);
+                    fadeIn = Mathf.Clamp01(t0 / 0.05f);
                 }
                 else
                 {
@@ -474,7 +474,7 @@ namespace TelneVia
 
                 if (critMove == CritMotion.Pop) tilt = Plugin.CritTilt.Value * 0.5f * item.Dir * (1.0f - Smooth(t0 / 0.25f));
                 // Fades in over 0.03 s.
-                punch = Mathf.Clamp01(t0 / 0.03f);
+                fadeIn = Mathf.Clamp01(t0 / 0.03f);
             }
 
             // Overlap is resolved once, on the first visible frame, from that frame's screen
@@ -490,7 +490,7 @@ namespace TelneVia
             // Full alpha until the last FadeShare of life, then a linear fade. For example,
             // FadeShare 0.4 at t 0.8 gives 0.5.
             float alpha = t < 1.0f - fadeShare ? 1.0f : 1.0f - (t - (1.0f - fadeShare)) / fadeShare;
-            alpha = Mathf.Clamp01(alpha) * punch;
+            alpha = Mathf.Clamp01(alpha) * fadeIn;
 
             RectTransform rect = item.Rect;
             // Offsets and PushY are in 1080p units, scaled by screen and distance.
